@@ -1,0 +1,184 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+using System.Windows.Forms;
+using System.Drawing.Imaging;
+using System.Threading;
+using System.Diagnostics;
+using System.IO;
+
+namespace DalraRel
+{
+    public class FileServer
+    {
+        private TcpListener mainListener;
+        private Thread mainThread;
+
+        private String currentFileSavedFolder; //存最后保存文件的文件夹位置
+        private String httpRoot;
+
+        private NotifyIcon notifyIcon;
+
+        public FileServer(NotifyIcon notifyIcon, String httpRoot)
+        {
+            this.notifyIcon = notifyIcon;
+            this.httpRoot = httpRoot;
+        }
+
+        public void StartFileServer()
+        {
+            mainListener = new TcpListener(IPAddress.Parse("0.0.0.0"), 1986);
+
+            try
+            {
+                mainListener.Start();
+            }
+            catch
+            {
+                MessageBox.Show("Error, File server already running?");
+                Application.Exit();
+            }
+
+            mainThread = new Thread(this.ListenClientConnect);
+            mainThread.IsBackground = true;
+            mainThread.Start();
+        }
+
+        private void ListenClientConnect()//监听连接信息
+        {
+            TcpClient userSocket = null;
+            while (true)
+            {
+                userSocket = null;
+                try
+                {
+                    userSocket = mainListener.AcceptTcpClient();//接受连接（允许多个监听）
+                }
+                catch
+                {
+                    //listener stopped, close socket
+                    break;
+                }
+                Thread clientThread;
+                clientThread = new Thread(this.ReceiveClientData);
+                clientThread.SetApartmentState(ApartmentState.STA);
+                clientThread.IsBackground = true;
+                clientThread.Start(userSocket);//开启接受client数据线程
+            }
+        }
+
+        private void ReceiveClientData(Object userSocket)//监听client数据接受线程
+        {
+            TcpClient tUserSocket = (TcpClient)userSocket;
+            byte[] command = new byte[3];
+
+            while (true)
+            {
+                command = Form1.GetDataFromSocket(tUserSocket, 3);
+
+                if (command == null)
+                {
+                    return;
+                }
+
+                string commandStream = System.Text.Encoding.ASCII.GetString(command);
+
+                if (commandStream == "\0\0\0")//客户端发送保活信息时关闭连接
+                {
+                    tUserSocket.Close();
+                    return;
+                }
+
+                #region RECEIVE FILE FROM PC
+                else if (commandStream == "dr7")//如果发送的是文件的话，那么服务器接受数据，保存到本地
+                {
+                    byte[] fileNameLengthByte = new byte[4];
+                    fileNameLengthByte = Form1.GetDataFromSocket(tUserSocket, 4);
+                    if (fileNameLengthByte == null)
+                        return;
+                    int fileNameLength = System.BitConverter.ToInt32(fileNameLengthByte, 0);
+
+                    byte[] fileLengthByte = new byte[4];
+                    fileLengthByte = Form1.GetDataFromSocket(tUserSocket, 4);
+                    if (fileLengthByte == null)
+                        return;
+                    int fileLength = System.BitConverter.ToInt32(fileLengthByte, 0);
+
+                    byte[] fileNameByte = Form1.GetDataFromSocket(tUserSocket, fileNameLength);
+                    if (fileNameByte == null)
+                        return;
+                    String fileName = System.Text.Encoding.UTF8.GetString(fileNameByte);
+
+                    byte[] fileByte = Form1.GetDataFromSocket(tUserSocket, fileLength);
+                    if (fileByte == null)
+                        return;
+
+                    try
+                    {
+                        FileStream oStream = new FileStream(fileName, FileMode.Create);
+                        oStream.Write(fileByte, 0, fileByte.Length);
+                        oStream.Flush();
+                        oStream.Close();
+
+                        notifyIcon.BalloonTipText = Path.GetFileName(fileName) + " Saved.\r\nClick to view.";
+                        notifyIcon.ShowBalloonTip(5000);
+                        currentFileSavedFolder = Path.GetDirectoryName(fileName);
+                    }
+                    catch
+                    {
+                        //file writing error
+                    }
+                }
+                #endregion
+
+                #region FILE ASSISTANT
+                else if (commandStream == "dr1")
+                {
+                    byte[] lengthHttpProjectPath = Form1.GetDataFromSocket(tUserSocket, 3);
+                    if (lengthHttpProjectPath == null)
+                        return;
+                    int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
+                    byte[] httpProjectPathByte = Form1.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
+                    if (httpProjectPathByte == null)
+                        return;
+
+                    String projectPath = httpRoot + System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
+                    ProcessTransfer.ExecuteTransferCmd(projectPath, httpRoot, tUserSocket);
+                }
+                #endregion
+
+                #region RESIZE IMAGE
+                else if (commandStream == "dr4")
+                {
+                    byte[] lengthHttpProjectPath = Form1.GetDataFromSocket(tUserSocket, 3);
+                    if (lengthHttpProjectPath == null)
+                        return;
+                    int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
+                    byte[] httpProjectPathByte = Form1.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
+                    if (httpProjectPathByte == null)
+                        return;
+
+                    String projectPath = httpRoot + System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
+                    String dirPath = System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
+                    ProcessThumbnail.ExecuteResize(dirPath, projectPath, httpRoot, tUserSocket);
+                    
+                }
+                #endregion
+
+                #region HeartBeat1
+                else if (commandStream == "hb1")
+                {
+                    tUserSocket.Client.Send(System.Text.Encoding.ASCII.GetBytes("hb1"));
+                }
+                #endregion
+            }
+        }
+
+        //Display the file saved folder
+        public void ShowFileSavedFolder()
+        {
+            Process.Start("explorer.exe ", currentFileSavedFolder);
+        }
+    }
+}
