@@ -178,7 +178,7 @@ namespace AppSupport
 
                         encryptedData = new byte[packet.Length - headerSize];
                         Buffer.BlockCopy(packet, headerSize, encryptedData, 0, encryptedData.Length);
-                        returnResult = ChunkDecoder.Decrypt(encryptedData, ref tcpCrypto);
+                        returnResult = NativeCodec.DecodeTcpCrypto(encryptedData, ref tcpCrypto);
                     }
                     catch (Exception err)
                     {
@@ -223,7 +223,7 @@ namespace AppSupport
             {
                 // ساختن پاسخ ترکیب شده  
                 byte[] length = BitConverter.GetBytes(data.Length);
-                byte[] encryptBytes = ChunkDecoder.Encrypt(data);
+                byte[] encryptBytes = NativeCodec.EncodeDatagram(data);
                 byte[] partialResponse = ImageUtility.Combine(length, encryptBytes);
                 response = ImageUtility.Combine(Encoding.UTF8.GetBytes(type), partialResponse);
                 Console.WriteLine("TCP response length: {0}", response.Length);
@@ -294,7 +294,7 @@ namespace AppSupport
                     {
                         sendDataBytes.AddRange(DockUtilities.StructToBytes(kvp.Key));
                         kvp.Value.TryGetValue(DockUtilities.ICO, out dynamic ico);
-                        sendDataBytes.Add(ico);
+                        sendDataBytes.AddRange(ico);
                     }
                 }
                 try

@@ -75,7 +75,7 @@ namespace DalraRel
 
             while (true)
             {
-                command = Form1.GetDataFromSocket(tUserSocket, 3);
+                command = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
 
                 if (command == null)
                 {
@@ -94,23 +94,23 @@ namespace DalraRel
                 else if (commandStream == "dr7")//如果发送的是文件的话，那么服务器接受数据，保存到本地
                 {
                     byte[] fileNameLengthByte = new byte[4];
-                    fileNameLengthByte = Form1.GetDataFromSocket(tUserSocket, 4);
+                    fileNameLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
                     if (fileNameLengthByte == null)
                         return;
                     int fileNameLength = System.BitConverter.ToInt32(fileNameLengthByte, 0);
 
                     byte[] fileLengthByte = new byte[4];
-                    fileLengthByte = Form1.GetDataFromSocket(tUserSocket, 4);
+                    fileLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
                     if (fileLengthByte == null)
                         return;
                     int fileLength = System.BitConverter.ToInt32(fileLengthByte, 0);
 
-                    byte[] fileNameByte = Form1.GetDataFromSocket(tUserSocket, fileNameLength);
+                    byte[] fileNameByte = Network.TcpServer.GetDataFromSocket(tUserSocket, fileNameLength);
                     if (fileNameByte == null)
                         return;
                     String fileName = System.Text.Encoding.UTF8.GetString(fileNameByte);
 
-                    byte[] fileByte = Form1.GetDataFromSocket(tUserSocket, fileLength);
+                    byte[] fileByte = Network.TcpServer.GetDataFromSocket(tUserSocket, fileLength);
                     if (fileByte == null)
                         return;
 
@@ -122,7 +122,7 @@ namespace DalraRel
                         oStream.Close();
 
                         notifyIcon.BalloonTipText = Path.GetFileName(fileName) + " Saved.\r\nClick to view.";
-                        notifyIcon.ShowBalloonTip(5000);
+                        Form_Main.Instance.Invoke(new MethodInvoker(() => notifyIcon.ShowBalloonTip(5000)));
                         currentFileSavedFolder = Path.GetDirectoryName(fileName);
                     }
                     catch
@@ -135,11 +135,11 @@ namespace DalraRel
                 #region FILE ASSISTANT
                 else if (commandStream == "dr1")
                 {
-                    byte[] lengthHttpProjectPath = Form1.GetDataFromSocket(tUserSocket, 3);
+                    byte[] lengthHttpProjectPath = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
                     if (lengthHttpProjectPath == null)
                         return;
                     int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
-                    byte[] httpProjectPathByte = Form1.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
+                    byte[] httpProjectPathByte = Network.TcpServer.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
                     if (httpProjectPathByte == null)
                         return;
 
@@ -151,11 +151,11 @@ namespace DalraRel
                 #region RESIZE IMAGE
                 else if (commandStream == "dr4")
                 {
-                    byte[] lengthHttpProjectPath = Form1.GetDataFromSocket(tUserSocket, 3);
+                    byte[] lengthHttpProjectPath = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
                     if (lengthHttpProjectPath == null)
                         return;
                     int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
-                    byte[] httpProjectPathByte = Form1.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
+                    byte[] httpProjectPathByte = Network.TcpServer.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
                     if (httpProjectPathByte == null)
                         return;
 
@@ -178,7 +178,7 @@ namespace DalraRel
         //Display the file saved folder
         public void ShowFileSavedFolder()
         {
-            Process.Start("explorer.exe ", currentFileSavedFolder);
+            Process.Start("explorer.exe", currentFileSavedFolder);
         }
     }
 }
