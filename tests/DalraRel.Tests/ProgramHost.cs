@@ -91,12 +91,17 @@ namespace DalraRel.Tests
         /// <summary>A TCP 1979 frame: version 35, a float, the length, a TCPCrypto header and the encoded message.</summary>
         public static byte[] Frame(string message, double timestamp, byte[] mainKey = null, byte version = 35)
         {
+            return Frame(Encoding.UTF8.GetBytes(message), timestamp, mainKey, version);
+        }
+
+        public static byte[] Frame(byte[] message, double timestamp, byte[] mainKey = null, byte version = 35)
+        {
             mainKey = mainKey ?? MainKey;
             var body = new List<byte>(BitConverter.GetBytes(timestamp));
             body.AddRange(new byte[8]);
             body.Add(7);
             body.AddRange(mainKey);
-            body.AddRange(Encode(Encoding.UTF8.GetBytes(message), 7, mainKey));
+            body.AddRange(Encode(message, 7, mainKey));
             var frame = new List<byte> { version };
             frame.AddRange(BitConverter.GetBytes(3f));
             frame.AddRange(BitConverter.GetBytes((uint)body.Count));
@@ -127,6 +132,63 @@ namespace DalraRel.Tests
             while (got < count && (n = stream.Read(data, got, count - got)) > 0)
                 got += n;
             return data.Take(got).ToArray();
+        }
+
+        public static void Send(Stream stream, string text)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(text);
+            stream.Write(data, 0, data.Length);
+        }
+
+        public static void Send(Stream stream, byte[] data)
+        {
+            stream.Write(data, 0, data.Length);
+        }
+
+        public static void Send(byte[] datagram)
+        {
+            using (var udp = new UdpClient())
+                udp.Send(datagram, datagram.Length, "127.0.0.1", 1978);
+        }
+
+        public static string Text(byte[] data) => Encoding.UTF8.GetString(data);
+
+        /// <summary>True when nothing arrives within a second.</summary>
+        public static bool Silent(NetworkStream stream)
+        {
+            stream.ReadTimeout = 1000;
+            try { return stream.Read(new byte[1], 0, 1) < 0; } catch (IOException) { return true; }
+        }
+
+        /// <summary>Runs an X tool (xdotool, xclip) and gives what it printed.</summary>
+        public static string X(string tool, string arguments)
+        {
+            var run = Start(tool, arguments, new Dictionary<string, string>());
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+            return output;
+        }
+
+        /// <summary>The windows (balloons among them) whose title contains text.</summary>
+        public static int Windows(string text)
+        {
+            return X("xdotool", $"search --name \"{text}\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        }
+
+        /// <summary>
+        /// Mono shows the tray icon's balloons in one window titled with the text: first the
+        /// incompatible-version balloon (TCP 1979 always raises it), then the action's.
+        /// </summary>
+        public static bool Balloon(Action action, string text)
+        {
+            using (var client = new TcpClient("127.0.0.1", 1979))
+            {
+                Send(client.GetStream(), Frame("pin", Timestamp(), version: 34));
+                Assert.Empty(Read(client.GetStream(), 1));
+            }
+            Assert.True(Retry(() => Windows("Incompatible") > 0, 3000));
+            action();
+            return Retry(() => Windows(text) > 0, 3000);
         }
 
         public void Dispose()
