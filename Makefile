@@ -28,14 +28,14 @@ test: build
 	  | tee /dev/stderr | sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\).*/\1 \2 \3/p' \
 	  | awk '{ print "tests: " $$1 - $$2 - $$3 " passed, " $$2 + $$3 " failed" }'
 
-run-console:
+run-console: build
 	env $(STUB_ENV) mono 001_ConsoleApplication2/bin/$(CONFIG)/net48/ConsoleApplication2.exe
 
 latestip-localhost:
 	MONO_REGISTRY_PATH="$(REGISTRY)" csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DalraRel").SetValue("LatestIP", "127.0.0.1");'
 
-run-dalrarel:
+run-dalrarel: build
 	xvfb-run -a env $(STUB_ENV) MONO_REGISTRY_PATH="$(REGISTRY)" mono 002_DalraRel/src/DalraRel/bin/$(CONFIG)/net48/DalraRel.exe
 
-run-example:
+run-example: build
 	mono 002_DalraRel/src/GetSoftInfoExample/bin/$(CONFIG)/net48/GetSoftInfoExample.exe
