@@ -41,8 +41,11 @@ namespace DalraRel.Tests
             }, "from-phone.txt Saved"));
 
             int mark = host.Mark;
-            X("xdotool", "search --name \"from-phone.txt Saved\" mousemove --window %1 10 10 click 1");
-            Assert.True(host.Printed("explorer.exe " + folder, mark));
+            Assert.True(Retry(() =>
+            {
+                X("xdotool", "search --name \"from-phone.txt Saved\" mousemove --window %1 10 10 click 1");
+                return host.Printed("explorer.exe " + folder, mark, 1000);
+            }, 10000));
             Assert.True(host.Printed("from-phone.txt", mark));
         }
 
