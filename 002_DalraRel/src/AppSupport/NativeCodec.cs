@@ -151,7 +151,7 @@ namespace AppSupport
         /// size must be at least Marshal.SizeOf(T). The unmanaged block is freed even if
         /// marshalling throws.
         /// </summary>
-        private static byte[] ToByteArray<T>(T structure, int size) where T : struct
+        internal static byte[] ToByteArray<T>(T structure, int size) where T : struct
         {
             byte[] bytes = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);

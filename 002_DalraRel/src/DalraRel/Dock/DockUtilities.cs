@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 
 namespace DalraRel.Dock
@@ -19,19 +18,7 @@ namespace DalraRel.Dock
 
         public static byte[] StructToBytes<T>(T structure) where T : struct
         {
-            int size = Marshal.SizeOf(typeof(T));
-            byte[] bytes = new byte[size];
-            IntPtr ptr = Marshal.AllocHGlobal(size);
-            try
-            {
-                Marshal.StructureToPtr(structure, ptr, false);
-                Marshal.Copy(ptr, bytes, 0, size);
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(ptr);
-            }
-            return bytes;
+            return AppSupport.NativeCodec.ToByteArray(structure, Marshal.SizeOf(typeof(T)));
         }
     }
 }
