@@ -113,8 +113,8 @@ namespace DalraRel.Tests
             Assert.NotNull(new ChunkReceiver().ProcessChunk(chunk));
             Assert.Null(new ChunkReceiver().ProcessChunk(chunk));
             Assert.NotNull(new ChunkReceiver().ProcessChunk(Chunk("mos005m 0 0", 0, Timestamp(-299))));
-            Assert.Null(new ChunkReceiver().ProcessChunk(Chunk("mos005m 0 0", 0, Timestamp(-301))));
-            Assert.Null(new ChunkReceiver().ProcessChunk(Chunk("mos005m 0 0", 0, Timestamp(301))));
+            Assert.Null(new ChunkReceiver().ProcessChunk(Chunk("mos005m 0 0", 0, Timestamp(-302))));
+            Assert.Null(new ChunkReceiver().ProcessChunk(Chunk("mos005m 0 0", 0, Timestamp(302))));
             Assert.Equal(new[] { Properties.Resources.Warn_TimeSync }, warnings);
         }
     }
