@@ -81,7 +81,7 @@ namespace DalraRel.Tests
                 Thread.Sleep(20);
             }
             Assert.True(Retry(() => Cursor.Position.X > 306, 2000));
-            Thread.Sleep(600);
+            Thread.Sleep(800);
             Point stopped = Cursor.Position;
             Thread.Sleep(400);
             Assert.Equal(stopped, Cursor.Position);

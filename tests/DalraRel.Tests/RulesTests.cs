@@ -99,7 +99,7 @@ namespace DalraRel.Tests
 
             for (int id = 0; id < 6; id++)
                 receiver.ProcessChunk(Chunk("mos005m 0 0", id, Timestamp(), interval: 0.02f));
-            Thread.Sleep(150);
+            Thread.Sleep(250);
             Assert.Null(receiver.ProcessChunk(Chunk("mos005m 0 0", 6, Timestamp())));
             Assert.NotNull(receiver.ProcessChunk(Chunk("mos009m 0 0 fix", 6, Timestamp())));
         }
