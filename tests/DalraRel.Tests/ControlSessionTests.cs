@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -41,6 +42,12 @@ namespace DalraRel.Tests
         [Fact]
         public void PointerCommandsMoveClickAndTurnTheWheel()
         {
+            using (var other = new TcpClient("127.0.0.1", 1978))
+            {
+                Send(Connect(other, "0 0"), "pwd003abc");
+                Assert.Equal("per", Text(Read(other.GetStream(), 3)));
+            }
+
             Cursor.Position = new Point(100, 100);
             using (var client = new TcpClient("127.0.0.1", 1978))
             {
@@ -117,11 +124,21 @@ namespace DalraRel.Tests
                 Assert.Equal("per", Text(Read(stream, 3)));
                 Send(requests.GetStream(), Frame("GAA", Timestamp()));
                 Assert.True(Silent(requests.GetStream()));
+                using (var files = new TcpClient("127.0.0.1", 1986))
+                {
+                    files.GetStream().ReadTimeout = 3000;
+                    Assert.Empty(Read(files.GetStream(), 1));
+                }
 
                 Send(stream, $"pwd{PasswordHost.Password.Length:D3}{PasswordHost.Password}");
                 Assert.Equal("pok", Text(Read(stream, 3)));
                 Send(requests.GetStream(), Frame("GAA", Timestamp()));
                 Assert.Equal("GAA", Text(Read(requests.GetStream(), 3)));
+                using (var files = new TcpClient("127.0.0.1", 1986))
+                {
+                    FileServerTests.SendFile(files.GetStream(), Path.Combine(host.Home, "after-login.txt"));
+                    Assert.True(Retry(() => File.Exists(Path.Combine(host.Home, "after-login.txt")), 3000));
+                }
 
                 Cursor.Position = new Point(100, 100);
                 Send(stream, "mos007m 10 20");

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 using static DalraRel.Tests.ProgramHost;
 
@@ -25,18 +26,26 @@ namespace DalraRel.Tests
             return lengths.Concat(Read(stream, nameLength + fileLength)).ToArray();
         }
 
+        public static void SendFile(NetworkStream stream, string path)
+        {
+            byte[] name = Encoding.UTF8.GetBytes(path), content = Encoding.UTF8.GetBytes("hello");
+            Send(stream, Encoding.ASCII.GetBytes("dr7").Concat(BitConverter.GetBytes(name.Length))
+                .Concat(BitConverter.GetBytes(content.Length)).Concat(name).Concat(content).ToArray());
+        }
+
         [Fact]
-        public void SavesAFileAndItsBalloonOpensTheFolder()
+        public void SavesAFileInsideTheServedFolderAndItsBalloonOpensTheFolder()
         {
             string folder = Directory.CreateDirectory(Path.Combine(host.Home, "saved")).FullName;
-            byte[] name = Encoding.UTF8.GetBytes(Path.Combine(folder, "from-phone.txt")), content = Encoding.UTF8.GetBytes("hello");
+            string outside = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
             Assert.True(Balloon(() =>
             {
                 using (var client = new TcpClient("127.0.0.1", 1986))
                 {
-                    Send(client.GetStream(), Encoding.ASCII.GetBytes("dr7").Concat(BitConverter.GetBytes(name.Length))
-                        .Concat(BitConverter.GetBytes(content.Length)).Concat(name).Concat(content).ToArray());
+                    SendFile(client.GetStream(), outside);
+                    SendFile(client.GetStream(), Path.Combine(folder, "from-phone.txt"));
                     Assert.True(Retry(() => File.ReadAllText(Path.Combine(folder, "from-phone.txt")) == "hello", 3000));
+                    Assert.False(File.Exists(outside));
                 }
             }, "from-phone.txt Saved"));
 
@@ -84,6 +93,9 @@ namespace DalraRel.Tests
         [Fact]
         public void EchoesHeartbeatAndClosesOnZeros()
         {
+            using (var gone = new TcpClient("127.0.0.1", 1986) { LingerState = new LingerOption(true, 0) })
+                Send(gone.GetStream(), "hb1");
+            Thread.Sleep(500);
             using (var client = new TcpClient("127.0.0.1", 1986))
             {
                 Send(client.GetStream(), "hb1");

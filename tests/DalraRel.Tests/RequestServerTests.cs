@@ -126,6 +126,8 @@ namespace DalraRel.Tests
         [Fact]
         public void ClipboardTakesAndGivesTextAndTakesImages()
         {
+            using (var gone = new TcpClient("127.0.0.1", 1979) { LingerState = new LingerOption(true, 0) })
+                Send(gone.GetStream(), Frame("cbdgt", Timestamp()));
             using (var client = new TcpClient("127.0.0.1", 1979))
             {
                 Assert.True(Balloon(() => Send(client.GetStream(), Frame("cbdstTXT0000héllo", Timestamp())), "Clipboard updated"));

@@ -36,8 +36,8 @@ namespace DalraRel.Tests
             Assert.Equal(v.Major == 5 && v.Minor == 1, MyLibrary.IsWindowsXP());
             Assert.Equal(v.Major == 5 && v.Minor == 2, MyLibrary.IsWindows2003());
             Assert.Equal(v.Major == 6 && v.Minor == 0, MyLibrary.IsWindowsVista());
-            Assert.Equal(v.Major == 6 && v.Minor == 1, MyLibrary.IsWindows2008());
-            Assert.Equal(v.Major == 6 && v.Minor == 2, MyLibrary.IsWindows7());
+            Assert.False(MyLibrary.IsWindows2008() && !MyLibrary.IsWindowsVista(), "Server 2008 is 6.0, as Vista");
+            Assert.Equal(v.Major == 6 && v.Minor == 1, MyLibrary.IsWindows7());
         }
     }
 

@@ -111,7 +111,7 @@ namespace AppSupport
             byte[] pRmChunk = new byte[Marshal.SizeOf(typeof(RMChunk))];
             byte[] decoded = new byte[payload.Length];
 
-            if (EncodeUDP(payload, payload.Length, pRmChunk, decoded) < 0)
+            if (DecodeUDP(payload, payload.Length, pRmChunk, decoded, out _) < 0)
             {
                 rmChunk = default;
                 return null;

@@ -410,11 +410,19 @@ namespace AppSupport
                                 if (sub_type == Messages.dN()) // clipboard packet request
                                 {
 
-                                    fm.Invoke(new MethodInvoker(() =>
+                                    try
                                     {
-                                        ClipboardData clipboardData = ClipboardHelper.ReadClipboard();
-                                        SendResult(networkStream, clipboardData.Format, clipboardData.Payload);
-                                    }));
+                                        fm.Invoke(new MethodInvoker(() =>
+                                        {
+                                            ClipboardData clipboardData = ClipboardHelper.ReadClipboard();
+                                            SendResult(networkStream, clipboardData.Format, clipboardData.Payload);
+                                        }));
+                                    }
+                                    catch
+                                    {
+                                        Console.WriteLine("Cant Write Data to Echo Closing");
+                                        return false;
+                                    }
                                 }
                                 else if (sub_type == Messages.dn())
                                 {

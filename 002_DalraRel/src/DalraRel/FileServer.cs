@@ -73,6 +73,19 @@ namespace DalraRel
             TcpClient tUserSocket = (TcpClient)userSocket;
             byte[] command = new byte[3];
 
+            //With a password set, only a client that logged in on the control session may use the file server
+            String clientAddress = null;
+            try
+            {
+                clientAddress = ((IPEndPoint)tUserSocket.Client.RemoteEndPoint).Address.ToString();
+            }
+            catch { }
+            if (Form_Main.IsPasswordEnabled && !Network.VerifiedClients.WasRecentlyVerified(clientAddress))
+            {
+                tUserSocket.Close();
+                return;
+            }
+
             while (true)
             {
                 command = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
@@ -108,7 +121,7 @@ namespace DalraRel
                     byte[] fileNameByte = Network.TcpServer.GetDataFromSocket(tUserSocket, fileNameLength);
                     if (fileNameByte == null)
                         return;
-                    String fileName = System.Text.Encoding.UTF8.GetString(fileNameByte);
+                    String fileName = PathInHttpRoot(System.Text.Encoding.UTF8.GetString(fileNameByte));
 
                     byte[] fileByte = Network.TcpServer.GetDataFromSocket(tUserSocket, fileLength);
                     if (fileByte == null)
@@ -116,10 +129,12 @@ namespace DalraRel
 
                     try
                     {
-                        FileStream oStream = new FileStream(fileName, FileMode.Create);
-                        oStream.Write(fileByte, 0, fileByte.Length);
-                        oStream.Flush();
-                        oStream.Close();
+                        using (FileStream oStream = new FileStream(fileName, FileMode.Create))
+                        {
+                            oStream.Write(fileByte, 0, fileByte.Length);
+                            oStream.Flush();
+                            oStream.Close();
+                        }
 
                         notifyIcon.BalloonTipText = Path.GetFileName(fileName) + " Saved.\r\nClick to view.";
                         Form_Main.Instance.Invoke(new MethodInvoker(() => notifyIcon.ShowBalloonTip(5000)));
@@ -138,12 +153,17 @@ namespace DalraRel
                     byte[] lengthHttpProjectPath = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
                     if (lengthHttpProjectPath == null)
                         return;
-                    int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
+                    int lenHttpProjectPath;
+                    if (!int.TryParse(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath), out lenHttpProjectPath) || lenHttpProjectPath < 0)
+                    {
+                        tUserSocket.Close();
+                        return;
+                    }
                     byte[] httpProjectPathByte = Network.TcpServer.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
                     if (httpProjectPathByte == null)
                         return;
 
-                    String projectPath = httpRoot + System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
+                    String projectPath = PathInHttpRoot(System.Text.Encoding.UTF8.GetString(httpProjectPathByte));
                     ProcessTransfer.ExecuteTransferCmd(projectPath, httpRoot, tUserSocket);
                 }
                 #endregion
@@ -154,12 +174,17 @@ namespace DalraRel
                     byte[] lengthHttpProjectPath = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
                     if (lengthHttpProjectPath == null)
                         return;
-                    int lenHttpProjectPath = System.Convert.ToInt32(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath));
+                    int lenHttpProjectPath;
+                    if (!int.TryParse(System.Text.Encoding.ASCII.GetString(lengthHttpProjectPath), out lenHttpProjectPath) || lenHttpProjectPath < 0)
+                    {
+                        tUserSocket.Close();
+                        return;
+                    }
                     byte[] httpProjectPathByte = Network.TcpServer.GetDataFromSocket(tUserSocket, lenHttpProjectPath);
                     if (httpProjectPathByte == null)
                         return;
 
-                    String projectPath = httpRoot + System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
+                    String projectPath = PathInHttpRoot(System.Text.Encoding.UTF8.GetString(httpProjectPathByte));
                     String dirPath = System.Text.Encoding.UTF8.GetString(httpProjectPathByte);
                     ProcessThumbnail.ExecuteResize(dirPath, projectPath, httpRoot, tUserSocket);
                     
@@ -169,9 +194,29 @@ namespace DalraRel
                 #region HeartBeat1
                 else if (commandStream == "hb1")
                 {
-                    tUserSocket.Client.Send(System.Text.Encoding.ASCII.GetBytes("hb1"));
+                    try
+                    {
+                        tUserSocket.Client.Send(System.Text.Encoding.ASCII.GetBytes("hb1"));
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
                 #endregion
+            }
+        }
+
+        //The full path of a file name sent by the client when it lies inside httpRoot, else "" (no file)
+        private String PathInHttpRoot(String name)
+        {
+            try
+            {
+                String fullPath = Path.GetFullPath(Path.Combine(httpRoot, name));
+                return fullPath.StartsWith(httpRoot, StringComparison.OrdinalIgnoreCase) ? fullPath : "";
+            }
+            catch
+            {
+                return "";
             }
         }
 

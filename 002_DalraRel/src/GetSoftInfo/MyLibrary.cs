@@ -26,13 +26,14 @@ namespace GetSoftInfo
         public static Boolean IsWindows2008()
         {
             return Environment.OSVersion.Version.Major == 6
-                && Environment.OSVersion.Version.Minor == 1;
+                && Environment.OSVersion.Version.Minor == 0
+                && (String)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", "WinNT") != "WinNT";
         }
 
         public static Boolean IsWindows7()
         {
             return Environment.OSVersion.Version.Major == 6
-                && Environment.OSVersion.Version.Minor == 2;
+                && Environment.OSVersion.Version.Minor == 1;
         }
     }
 }
