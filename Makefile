@@ -15,7 +15,7 @@ XUNIT = $(NUGET)xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 
 build: stubs/windows_api/libwindows_api.so stubs/user32/libuser32.so
 	dotnet build tests/DalraRel.Tests -c $(CONFIG)
-	dotnet build 002_DalraRel/src/GetSoftInfoExample -c $(CONFIG)
+	dotnet build DalraRel/src/GetSoftInfoExample -c $(CONFIG)
 
 stubs/windows_api/libwindows_api.so: stubs/windows_api/windows_api.c
 	gcc -shared -fPIC -Wall -O2 -o $@ $<
@@ -29,13 +29,13 @@ test: build
 	  | awk '{ print "tests: " $$1 - $$2 - $$3 " passed, " $$2 + $$3 " failed" }'
 
 run-console: build
-	env $(STUB_ENV) mono 001_ConsoleApplication2/bin/$(CONFIG)/net48/ConsoleApplication2.exe
+	env $(STUB_ENV) mono ConsoleApplication2/bin/$(CONFIG)/net48/ConsoleApplication2.exe
 
 latestip-localhost:
 	MONO_REGISTRY_PATH="$(REGISTRY)" csharp -e 'Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DalraRel").SetValue("LatestIP", "127.0.0.1");'
 
 run-dalrarel: build
-	xvfb-run -a env $(STUB_ENV) MONO_REGISTRY_PATH="$(REGISTRY)" mono 002_DalraRel/src/DalraRel/bin/$(CONFIG)/net48/DalraRel.exe
+	xvfb-run -a env $(STUB_ENV) MONO_REGISTRY_PATH="$(REGISTRY)" mono DalraRel/src/DalraRel/bin/$(CONFIG)/net48/DalraRel.exe
 
 run-example: build
-	mono 002_DalraRel/src/GetSoftInfoExample/bin/$(CONFIG)/net48/GetSoftInfoExample.exe
+	mono DalraRel/src/GetSoftInfoExample/bin/$(CONFIG)/net48/GetSoftInfoExample.exe

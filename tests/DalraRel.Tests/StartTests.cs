@@ -19,7 +19,7 @@ namespace DalraRel.Tests
             ProgramHost.Start("chmod", "+x " + Path.Combine(bin, "dism.exe"), new Dictionary<string, string>()).WaitForExit();
 
             string config = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/')).Parent.Name;
-            string exe = Path.Combine(ProgramHost.Root, "001_ConsoleApplication2/bin", config, "net48/ConsoleApplication2.exe");
+            string exe = Path.Combine(ProgramHost.Root, "ConsoleApplication2/bin", config, "net48/ConsoleApplication2.exe");
             var program = ProgramHost.Start("mono", exe, new Dictionary<string, string> { { "PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH") } });
             Assert.True(program.WaitForExit(20000));
 
