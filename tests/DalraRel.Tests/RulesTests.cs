@@ -26,10 +26,10 @@ namespace DalraRel.Tests
             Cursor.Position = new Point(50, 50);
             var from = new IPEndPoint(IPAddress.Loopback, 40000);
             string md5 = ImageUtility.MD5String("secret_1");
-            e.A(Encoding.ASCII.GetBytes("mos005m 3 4"), true, md5, from);
+            UdpMessageHandler.HandleMessage(Encoding.ASCII.GetBytes("mos005m 3 4"), true, md5, from);
             Assert.Equal(new Point(50, 50), Cursor.Position);
 
-            e.A(Encoding.ASCII.GetBytes(md5 + "mos005m 3 4"), true, md5, from);
+            UdpMessageHandler.HandleMessage(Encoding.ASCII.GetBytes(md5 + "mos005m 3 4"), true, md5, from);
             Assert.Equal(new Point(53, 54), Cursor.Position);
             Assert.Equal("127.0.0.1", ClientTracker.MostRecentClient().IpAddress);
         }

@@ -74,7 +74,7 @@ namespace DalraRel.Network
 
                 if (data != null)
                 {
-                    e.A(data, Form_Main.IsPasswordEnabled, Form_Main.PasswordMd5, datagram.RemoteEndPoint);
+                    UdpMessageHandler.HandleMessage(data, Form_Main.IsPasswordEnabled, Form_Main.PasswordMd5, datagram.RemoteEndPoint);
                 }
             }
         }

@@ -10,11 +10,11 @@ namespace AppSupport
     /// <summary>
     /// Handles a decoded UDP message: [password MD5 (32 bytes)] "mos" + 3-digit length + pointer data.
     /// </summary>
-    class e
+    class UdpMessageHandler
     {
         private static long lastTicks = DateTime.Now.Ticks;
 
-        public static void A(byte[] data, bool isPasswordEnabled, string passwordMd5, IPEndPoint from)
+        public static void HandleMessage(byte[] data, bool isPasswordEnabled, string passwordMd5, IPEndPoint from)
         {
             int offset = 0;
             if (isPasswordEnabled)
