@@ -33,9 +33,9 @@ namespace AppSupport
                 foreach (string format in formats)
                 {
                     if (format.ToLower() == CB_TYPES_TXT.PNG
-                    || format.ToLower() == CB_TYPES_TXT.PNGpariod
+                    || format.ToLower() == CB_TYPES_TXT.PNGMimeType
                     || format.ToLower() == CB_TYPES_TXT.JPEG
-                    || format.ToLower() == CB_TYPES_TXT.JPEGquestion)
+                    || format.ToLower() == CB_TYPES_TXT.JPEGMimeType)
                     {
                         using (Image iClipImage = (Image)iData.GetData(DataFormats.Bitmap, true))
                         {

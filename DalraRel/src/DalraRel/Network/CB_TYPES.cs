@@ -17,8 +17,8 @@ namespace DalraRel.Network
     public static class CB_TYPES_TXT
     {
         public const string PNG = "png";
-        public const string PNGpariod = "image/png";
+        public const string PNGMimeType = "image/png";
         public const string JPEG = "jfif";
-        public const string JPEGquestion = "image/jpeg";
+        public const string JPEGMimeType = "image/jpeg";
     }
 }
