@@ -52,8 +52,7 @@ namespace AppSupport
         }
         public async Task StartListening(Form_Main form_Main)
         {
-            TcpListener tcpListener = null;
-            tcpListener = new TcpListener(IPAddress.Parse(PersistentDataManager.GetLatestIP()), 1979);
+            TcpListener tcpListener = new TcpListener(IPAddress.Parse(PersistentDataManager.GetLatestIP()), 1979);
             try
             {
                 tcpListener.Start();
@@ -85,8 +84,8 @@ namespace AppSupport
         private void ProcessRequest(object obj)
         {
             Array objArray = (Array)obj;
-            TcpClient tcpClient = (TcpClient)((Array)obj).GetValue(0);
-            Form_Main form_Main = (Form_Main)((Array)obj).GetValue(1);
+            TcpClient tcpClient = (TcpClient)objArray.GetValue(0);
+            Form_Main form_Main = (Form_Main)objArray.GetValue(1);
 
             tcpClient.ReceiveTimeout = _connectionTimeout;
             string ip = null;

@@ -47,10 +47,9 @@ namespace DalraRel
 
         private void ListenClientConnect()//监听连接信息
         {
-            TcpClient userSocket = null;
             while (true)
             {
-                userSocket = null;
+                TcpClient userSocket;
                 try
                 {
                     userSocket = mainListener.AcceptTcpClient();//接受连接（允许多个监听）
@@ -60,8 +59,7 @@ namespace DalraRel
                     //listener stopped, close socket
                     break;
                 }
-                Thread clientThread;
-                clientThread = new Thread(this.ReceiveClientData);
+                Thread clientThread = new Thread(this.ReceiveClientData);
                 clientThread.SetApartmentState(ApartmentState.STA);
                 clientThread.IsBackground = true;
                 clientThread.Start(userSocket);//开启接受client数据线程
@@ -71,7 +69,6 @@ namespace DalraRel
         private void ReceiveClientData(Object userSocket)//监听client数据接受线程
         {
             TcpClient tUserSocket = (TcpClient)userSocket;
-            byte[] command = new byte[3];
 
             //With a password set, only a client that logged in on the control session may use the file server
             String clientAddress = null;
@@ -88,7 +85,7 @@ namespace DalraRel
 
             while (true)
             {
-                command = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
+                byte[] command = Network.TcpServer.GetDataFromSocket(tUserSocket, 3);
 
                 if (command == null)
                 {
@@ -106,14 +103,12 @@ namespace DalraRel
                 #region RECEIVE FILE FROM PC
                 else if (commandStream == "dr7")//如果发送的是文件的话，那么服务器接受数据，保存到本地
                 {
-                    byte[] fileNameLengthByte = new byte[4];
-                    fileNameLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
+                    byte[] fileNameLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
                     if (fileNameLengthByte == null)
                         return;
                     int fileNameLength = System.BitConverter.ToInt32(fileNameLengthByte, 0);
 
-                    byte[] fileLengthByte = new byte[4];
-                    fileLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
+                    byte[] fileLengthByte = Network.TcpServer.GetDataFromSocket(tUserSocket, 4);
                     if (fileLengthByte == null)
                         return;
                     int fileLength = System.BitConverter.ToInt32(fileLengthByte, 0);
