@@ -238,7 +238,7 @@ namespace AppSupport
         /// <returns></returns>
         private bool ProcessMessage(ReturnResult returnResult, Stream networkStream, Form_Main fm, string ip)
         {
-            // Step 1: Extract message type
+            // Extract message type
             byte[] requestBytes = returnResult.decodedBytes;
             if (requestBytes == null || requestBytes.Length < 3)
             {
@@ -271,7 +271,7 @@ namespace AppSupport
             }
 
 
-            // Step 3: Process message based on type
+            // Process message based on type
             if (requestType == "GAA")
             {
                 List<byte> sendDataBytes;
